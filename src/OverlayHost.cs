@@ -58,7 +58,7 @@ static class OverlayHost
             IntPtr helperWindow = new IntPtr(long.Parse(args[1]));
             Process game = Process.GetProcessById(gamePid);
             Process parent = Process.GetProcessById(int.Parse(args[2]));
-            IntPtr ownedWindow = IntPtr.Zero;
+            IntPtr ownerWindow = IntPtr.Zero;
             // Starting empty means the first state is always printed.
             string last = "";
             while (!game.HasExited && !parent.HasExited) {
@@ -66,9 +66,9 @@ static class OverlayHost
                 IntPtr foreground = GetForegroundWindow();
                 uint foregroundPid;
                 GetWindowThreadProcessId(foreground, out foregroundPid);
-                IntPtr window = GameWindow(gamePid, ownedWindow, foreground, foregroundPid);
+                IntPtr window = GameWindow(gamePid, ownerWindow, foreground, foregroundPid);
                 if (window != IntPtr.Zero) {
-                    if (ownedWindow != window) { SetOwner(helperWindow, -8, window); ownedWindow = window; }
+                    if (ownerWindow != window) { SetOwner(helperWindow, -8, window); ownerWindow = window; }
                     RECT area; POINT origin = new POINT();
                     if (GetClientRect(window, out area) && ClientToScreen(window, ref origin)) {
                         // Focus on the overlay itself counts as visible, so clicking it does not
