@@ -55,7 +55,7 @@ static class OverlayHost
             // Windows without that entry point fall back to system DPI awareness.
             try { SetProcessDpiAwarenessContext(new IntPtr(-4)); } catch (EntryPointNotFoundException) { SetProcessDPIAware(); }
             int gamePid = int.Parse(args[0]);
-            IntPtr helperWindow = new IntPtr(long.Parse(args[1]));
+            IntPtr overlayWindow = new IntPtr(long.Parse(args[1]));
             Process game = Process.GetProcessById(gamePid);
             Process parent = Process.GetProcessById(int.Parse(args[2]));
             IntPtr ownerWindow = IntPtr.Zero;
@@ -68,12 +68,12 @@ static class OverlayHost
                 GetWindowThreadProcessId(foreground, out foregroundPid);
                 IntPtr window = GameWindow(gamePid, ownerWindow, foreground, foregroundPid);
                 if (window != IntPtr.Zero) {
-                    if (ownerWindow != window) { SetOwner(helperWindow, -8, window); ownerWindow = window; }
+                    if (ownerWindow != window) { SetOwner(overlayWindow, -8, window); ownerWindow = window; }
                     RECT area; POINT origin = new POINT();
                     if (GetClientRect(window, out area) && ClientToScreen(window, ref origin)) {
                         // Focus on the overlay itself counts as visible, so clicking it does not
                         // hide it.
-                        bool visible = (foregroundPid == gamePid || foreground == helperWindow) && !IsIconic(window) && IsWindowVisible(window);
+                        bool visible = (foregroundPid == gamePid || foreground == overlayWindow) && !IsIconic(window) && IsWindowVisible(window);
                         // The client rect always starts at 0,0, so Right and Bottom are the width
                         // and height.
                         string state = "{\"x\":" + origin.X + ",\"y\":" + origin.Y + ",\"width\":" + area.Right + ",\"height\":" + area.Bottom + ",\"visible\":" + (visible ? "true" : "false") + ",\"foregroundPid\":" + foregroundPid + ",\"windowVisible\":" + (IsWindowVisible(window) ? "true" : "false") + ",\"minimized\":" + (IsIconic(window) ? "true" : "false") + "}";
