@@ -33,12 +33,12 @@ static class OverlayHost
         }
         IntPtr found = IntPtr.Zero;
         EnumWindows(delegate(IntPtr window, IntPtr parameter) {
-            uint owner;
-            GetWindowThreadProcessId(window, out owner);
+            uint windowPid;
+            GetWindowThreadProcessId(window, out windowPid);
             RECT area;
             // EnumWindows walks windows in Z order, and returning false stops it at the first
             // visible, non-minimized window of at least 128x96.
-            if (owner == pid && IsWindowVisible(window) && !IsIconic(window) && GetClientRect(window, out area) && area.Right >= 128 && area.Bottom >= 96) {
+            if (windowPid == pid && IsWindowVisible(window) && !IsIconic(window) && GetClientRect(window, out area) && area.Right >= 128 && area.Bottom >= 96) {
                 found = window;
                 return false;
             }
